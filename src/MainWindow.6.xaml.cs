@@ -1,0 +1,5 @@
+namespace RaldaVik;
+
+public sealed partial class MainWindow
+{
+}
