@@ -1,5 +1,3 @@
-using RaldaVik.Pipeline;
-
 namespace RaldaVik.Data;
 
 /// <summary>

@@ -2,6 +2,9 @@ using RaldaVik.Data;
 
 namespace RaldaVik.Engine;
 
+/// <summary>How a develop-log line ended: applied, switched off, or failed.</summary>
+public enum DevelopStepState { Done, Off, Failed }
+
 /// <summary>
 /// One line of the per-render development log: a control, its value and
 /// whether it was applied.
