@@ -379,3 +379,28 @@ public static class FaceOverlay
         canvas.DrawPath(path, paint);
     }
 }
+
+/// <summary>One detected face: the detector's box, score and five keypoints, the fitted 478-point
+/// mesh with its score, the head pose in degrees, the iris distance in pixels and the mesh drift
+/// of the last refinement pass, in eye distances.</summary>
+public sealed class Face
+{
+    public SKRect Box { get; init; }
+    public float Score { get; init; }
+    public SKPoint[] Keypoints { get; init; } = [];
+    public Vector3[] Mesh { get; init; } = new Vector3[478];
+    public float MeshScore { get; init; }
+    public float Yaw { get; init; }
+    public float Pitch { get; init; }
+    public float Roll { get; init; }
+    public float EyeDistance { get; init; }
+    public float Drift { get; init; }
+
+    /// <summary>0..1: detector score times mesh score, fading out as the mesh drifts from
+    /// 0.03 to 0.1 eye distances between passes.</summary>
+    public float Trust => Math.Clamp(Score * MeshScore, 0, 1) * (1 - SkinRetouch.SmoothStep(0.03f, 0.1f, Drift));
+
+    /// <summary>0..1: none below 24 px between the eyes, full from 48 px, where the warp grid
+    /// is fine enough to bend the outline without stepping.</summary>
+    public float SizeTrust => SkinRetouch.SmoothStep(24, 48, EyeDistance);
+}
