@@ -295,7 +295,7 @@ public sealed partial class MainWindow
             var paths = new List<string>();
             foreach (var item in items)
             {
-                if (AppSettingsService.IsSupportedImage(item.Path))
+                if (SupportedExtensions.Contains(System.IO.Path.GetExtension(item.Path)))
                 {
                     paths.Add(item.Path);
                 }

@@ -34,7 +34,7 @@ public sealed partial class MainWindow
         // Build the item list fresh (new FilmStripItem objects) rather than reassigning the same list
         // instance — setting ItemsSource to the identical object would be a no-op.
         FilmStripList.ItemsSource = _visiblePresets.Select(p =>
-            new FilmStripItem(p, isLocked: !p.IsFree && !_billing.IsUnlocked)).ToList();
+            new FilmStripItem(p, locked: !p.IsFree && !_billing.IsUnlocked)).ToList();
         _syncingSelection = false;
         FilmStripEmptyText.Visibility = _visiblePresets.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         SyncStripSelection();
@@ -495,7 +495,7 @@ public sealed partial class MainWindow
     void HistogramBtn_Click(object sender, RoutedEventArgs e)
     {
         _showHistogram = !_showHistogram;
-        HistogramOverlay.Visibility = _showHistogram ? Visibility.Visible : Visibility.Collapsed;
+        HistogramOverlay.Visibility = HistogramImage.Visibility = _showHistogram ? Visibility.Visible : Visibility.Collapsed;
         SetToolActive(HistogramBtn, HistogramIcon, _showHistogram);
         // A render is requested on show so the histogram gets filled.
         if (_showHistogram) RequestPreviewRender();

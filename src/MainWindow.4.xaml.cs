@@ -15,7 +15,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using RaldaVik.Data;
 using RaldaVik.Engine;
 using RaldaVik.Services;
-using RaldaVik.Update;
 
 namespace RaldaVik;
 

@@ -397,9 +397,9 @@ public sealed partial class MainWindow : Window
 
         _adj.CopyFrom(roll.Look);
         SyncSlidersFromState();
-        SelectPreset(FilmPresets.GetOrDefault(roll.PresetId), preview: false);
+        SelectPreset(FilmPresets.GetOrDefault(roll.PresetId), resetSliders: false);
         SetAnalogMode(roll.Analog);
-        await LoadPhotosAsync(sources);
+        await LoadPhotosAsync(sources, restoreSessionRotation: false);
 
         int missing = roll.Frames.Count - sources.Count;
         ShowToast($"{roll.FilmName} roll · {sources.Count} photo{(sources.Count == 1 ? "" : "s")}"
@@ -439,13 +439,12 @@ public sealed partial class MainWindow : Window
             bool go = false;
             await RunDialogAsync(async () =>
             {
-                await RaldaVik.UI.DarkroomDialogs.ShowMessageAsync(
+                go = await RaldaVik.UI.DarkroomDialogs.ShowMessageAsync(
                     RootGrid.XamlRoot, "Running low on space",
                     $"Developing {count} photo{(count == 1 ? "" : "s")} needs about {need / 1048576:n0} MB, and {drive.Name} has " +
                     $"{free / 1048576:n0} MB free. RaldaVik won't overfill a drive.\n\n" +
                     $"{FriendlyFolder(folder)}: choose Folder… to save to another drive.",
                     primary: "Develop anyway", secondary: "Cancel");
-                go = true;
             });
             return go;
         }

@@ -49,7 +49,7 @@ namespace RaldaVik
         private static readonly SolidColorBrush Surface2Brush = Res("FilmSurface2Brush");
 
         // "Saved" is a muted cool green, never the accent.
-        private static readonly SolidColorBrush SavedGreenBrush = new(Windows.UI.ColorHelper.FromArgb(255, 0x4C, 0xC3, 0x8A));
+        private static readonly SolidColorBrush SavedGreenBrush = new(Microsoft.UI.ColorHelper.FromArgb(255, 0x4C, 0xC3, 0x8A));
 
         // The film log (metadata, log panel, names, status) is set in Consolas.
         private static readonly FontFamily LogFont = new("Consolas");
@@ -61,7 +61,7 @@ namespace RaldaVik
         /// Alpha 0x1A is 26/255, so this is white at about 10%.
         /// </summary>
         private static readonly SolidColorBrush SegmentOnBrush =
-            new(Windows.UI.ColorHelper.FromArgb(0x1A, 0xFF, 0xFF, 0xFF));
+            new(Microsoft.UI.ColorHelper.FromArgb(0x1A, 0xFF, 0xFF, 0xFF));
 
         private static readonly AdjustmentState NeutralAdjustments = new();
 
@@ -107,7 +107,7 @@ namespace RaldaVik
                 "</Grid>" +
                 "</DataTemplate>");
 
-        private async Task PickPhotosAsync()
+        private async Task<List<string>> PickPhotosAsync()
         {
             FileOpenPicker picker = new();
             picker.SuggestedStartLocation = PickerLocationId.PicturesLibrary;
@@ -119,8 +119,7 @@ namespace RaldaVik
             foreach (string ext in SupportedExtensions) picker.FileTypeFilter.Add(ext);
             IReadOnlyList<StorageFile>? picked = await picker.PickMultipleFilesAsync();
             // A cancelled picker gives null or an empty list, and this check covers both.
-            if (picked is { Count: > 0 })
-                await LoadPhotosAsync(picked.Select(f => f.Path).ToList(), false);
+            return picked is { Count: > 0 } ? picked.Select(f => f.Path).ToList() : [];
         }
 
         private async void OnPhotosDrop(object sender, DragEventArgs e)

@@ -201,6 +201,23 @@ public sealed partial class MainWindow
             CopyToImage(frame.Bitmap, WelcomeAnalogImage, WelcomeAnalogImage.Source as Microsoft.UI.Xaml.Media.Imaging.WriteableBitmap);
     }
 
+    /// <summary>Hands a preview frame of the open photo to the canvas (the analog frame only in
+    /// analog mode), the compare card, the histogram and the bright-photo hint. The renderer reuses
+    /// the frame's bitmap once this returns, so the compare card keeps copies.</summary>
+    private void ShowPhotoFrame(PreviewFrame frame)
+    {
+        if (!frame.IsAnalog || _analogMode)
+            _previewWriteable = CopyToImage(frame.Bitmap, PreviewImage, _previewWriteable);
+        var copy = frame.Bitmap.Copy();
+        if (frame.IsAnalog) { _compareAnalogFrame?.Dispose(); _compareAnalogFrame = copy; }
+        else { _compareCleanFrame?.Dispose(); _compareCleanFrame = copy; }
+        RefreshCompareCrops();
+        if (frame.Histogram is { } histogram)
+            HistogramImage.Source = RaldaVik.UI.HistogramRenderer.Render(histogram);
+        HistogramImage.Visibility = _showHistogram ? Visibility.Visible : Visibility.Collapsed;
+        UpdateBrightHint(frame);
+    }
+
     private static Microsoft.UI.Xaml.Media.Imaging.WriteableBitmap CopyToImage(SkiaSharp.SKBitmap frame, Microsoft.UI.Xaml.Controls.Image image, Microsoft.UI.Xaml.Media.Imaging.WriteableBitmap? reusable)
     {
         // Same-size preview frames reuse one WriteableBitmap instead of allocating a new one per frame.
@@ -395,12 +412,12 @@ public sealed partial class MainWindow
         }
         IEnumerable<FilmPreset> set = _activeCategoryKey switch
         {
-            "FAVORITES" => IdsToPresets(_settings.Data.FavoritePresetIds),
-            "RECENT" => IdsToPresets(_settings.Data.RecentPresetIds),
+            "FAVORITES" => FilmPresetsById(_settings.Data.FavoritePresetIds),
+            "RECENT" => FilmPresetsById(_settings.Data.RecentPresetIds),
             "FREE" => FilmPresets.All.Where(p => p.IsFree),
             _ => FilmCategories.All.FirstOrDefault(c => c.Name == _activeCategoryKey) is { } cat
-                ? IdsToPresets(cat.PresetIds)
-                : IdsToPresets(Array.Empty<string>())
+                ? FilmPresetsById(cat.PresetIds)
+                : FilmPresetsById(Array.Empty<string>())
         };
         return set;
     }

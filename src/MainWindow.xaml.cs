@@ -3,10 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using RaldaVik.Assets;
 using RaldaVik.Engine;
-using RaldaVik.Models;
-using RaldaVik.Presets;
 using RaldaVik.Services;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
@@ -24,6 +21,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace RaldaVik;
 
@@ -31,6 +29,8 @@ public sealed partial class MainWindow : Window
 {
     // Maximum long edge rendered for the live preview.
     private const int PreviewLongEdge = 1600;
+    // Most photos taken from one drop.
+    private const int MaxBatchPhotos = 50;
 
     // The loupe is a fixed 200×150 magnifier frame.
     private const int CompareWidth = 200;
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// One renderer serves the window for its whole lifetime.
     /// </summary>
-    private readonly PreviewRenderer _renderer = new();
+    private readonly PreviewRenderer _renderer;
     /// <summary>
     /// The timers are readonly, so they are created once in the constructor. DispatcherQueueTimer
     /// ticks on the queue it was made from, which lets tick handlers touch UI objects.

@@ -804,6 +804,21 @@ public static class DarkroomDialogs
     // INFO / ABOUT / SHORTCUTS DIALOG
     // ============================================================
 
+    /// <summary>A dark message with two choices; true when the primary one was chosen.</summary>
+    public static async Task<bool> ShowMessageAsync(XamlRoot xamlRoot, string title, string message, string primary, string secondary)
+    {
+        var dialog = new ContentDialog
+        {
+            XamlRoot = xamlRoot,
+            RequestedTheme = ElementTheme.Dark,
+            Title = title,
+            Content = new TextBlock { Text = message, Foreground = TextMidBrush, TextWrapping = TextWrapping.Wrap },
+            PrimaryButtonText = primary,
+            SecondaryButtonText = secondary
+        };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
     public static async Task ShowInfoDialogAsync(XamlRoot xamlRoot, StoreBillingService billing, AppSettingsService settings)
     {
         var root = new StackPanel { Spacing = 14, Width = 440 };
