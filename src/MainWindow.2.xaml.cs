@@ -64,6 +64,7 @@ public sealed partial class MainWindow
         InitCompareDrag();
         InitIdleFade();
         PortraitPanel.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+        FilmStripList.ItemTemplate = CreateFilmStripItemTemplate();
 
         _renderer = new PreviewRenderer(PresentFrameAsync);
 

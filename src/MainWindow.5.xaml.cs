@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
         ResultProgress.IsIndeterminate = count == 1;
         ResultProgress.Value = 0;
         ResultProgress.Visibility = Visibility.Visible;
-        ResultActions.Visibility = ResultDetailsBtn.Visibility = ResultCloseBtn.Visibility
+        ResultOpenBtn.Visibility = ResultFolderBtn.Visibility = ResultDetailsBtn.Visibility = ResultCloseBtn.Visibility
             = Visibility.Collapsed;
         ResultStopBtn.Content = "Stop after this photo";
         ResultStopBtn.IsEnabled = true;
@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
                 : total == 1 ? "Couldn't save this photo" : "No photos were saved";
             ResultFolderText.Text = firstError ?? "";
             ResultFileText.Text = "See Details";
-            ResultActions.Visibility = Visibility.Collapsed;
+            ResultOpenBtn.Visibility = ResultFolderBtn.Visibility = Visibility.Collapsed;
         }
         else
         {
@@ -127,7 +127,7 @@ public sealed partial class MainWindow : Window
             // columns.
             Grid.SetColumn(ResultFolderBtn, total == 1 ? 1 : 0);
             Grid.SetColumnSpan(ResultFolderBtn, total == 1 ? 1 : 2);
-            ResultActions.Visibility = Visibility.Visible;
+            ResultFolderBtn.Visibility = Visibility.Visible;
         }
 
         // A finished batch frees the button again — the saved proofs carry this look now,

@@ -96,14 +96,15 @@ namespace RaldaVik
         /// <summary>A developed print together with its one-line summary.</summary>
         private sealed record DevelopResult(SKBitmap Print, string Summary);
 
-        // Film strip item: the swatch is the background, the name is both tooltip and caption, and the
-        // border shows while the item is locked.
+        // Film strip item: the swatch is the background behind the look's thumbnail (ThumbImage), the
+        // name is both tooltip and caption, and the border shows while the item is locked.
         private static DataTemplate CreateFilmStripItemTemplate() =>
             (DataTemplate)XamlReader.Load(
-                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
+                "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\">" +
                 "<Grid Background=\"{Binding Swatch}\" ToolTipService.ToolTip=\"{Binding Name}\">" +
+                "<Image x:Name=\"ThumbImage\" Stretch=\"UniformToFill\" Height=\"72\"/>" +
                 "<TextBlock Text=\"{Binding Name}\"/>" +
-                "<Border Visibility=\"{Binding LockVisibility}\"/>" +
+                "<Border Visibility=\"{Binding LockVisibility}\" BorderBrush=\"{ThemeResource FilmAccentBrush}\" BorderThickness=\"1\"/>" +
                 "</Grid>" +
                 "</DataTemplate>");
 
