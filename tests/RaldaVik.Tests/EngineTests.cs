@@ -118,6 +118,20 @@ public class EngineTests
     }
 
     [Fact]
+    public void FaceCentredThumbnailKeepsTheFaceAboveCentreAndInsideTheFrame()
+    {
+        var face = new SKRect(2800, 900, 3200, 1400);
+        var crop = FaceFocus.ThumbCrop(6000, 4000, 192, 128, face);
+        Assert.Equal(1.5f, crop.Width / crop.Height, 3);
+        Assert.True(crop.MidY > face.MidY && crop.Contains(face));
+
+        var corner = FaceFocus.Around(6000, 4000, 1.5f, 3000, 5900, 100);
+        Assert.Equal((6000f, 0f), (corner.Right, corner.Top));
+        var tooBig = FaceFocus.Around(600, 400, 1.5f, 900, 300, 200);
+        Assert.Equal(new SKRect(0, 0, 600, 400), tooBig);
+    }
+
+    [Fact]
     public void PreviewDecodeCapsTheLongEdgeAndReportsTheFullSize()
     {
         string dir = TestImages.TempDir();
