@@ -3,9 +3,9 @@ using SkiaSharp;
 
 namespace RaldaVik.Portrait;
 
-/// <summary>CIELAB planes of one rectangle, row by row: L in 0..1 (L* / 100), a and b divided
-/// by 100 likewise.</summary>
-public sealed record LabPlanes(float[] L, float[] A, float[] B);
+/// <summary>The CIELAB lightness plane of one rectangle, row by row, in 0..1 (L* / 100): the plane
+/// FaceSlim reads.</summary>
+public sealed record LabPlanes(float[] L);
 
 /// <summary>Skin work for the portrait pass: masks built from the face mesh at detection
 /// resolution, then painted onto the develop bitmap. Even skin pulls the skin's low-frequency
@@ -26,11 +26,11 @@ public static class SkinRetouch
         return c <= 0.04045f ? c / 12.92f : MathF.Pow((c + 0.055f) / 1.055f, 2.4f);
     }).ToArray();
 
-    /// <summary>sRGB (D65) to CIELAB for every pixel of <paramref name="rect"/>.</summary>
+    /// <summary>sRGB (D65) to CIELAB lightness for every pixel of <paramref name="rect"/>.</summary>
     public static unsafe LabPlanes ToLab(SKBitmap bmp, SKRectI rect)
     {
         int w = rect.Width, h = rect.Height;
-        var lab = new LabPlanes(new float[w * h], new float[w * h], new float[w * h]);
+        var lab = new LabPlanes(new float[w * h]);
         byte* p0 = (byte*)bmp.GetPixels();
         int rowBytes = bmp.RowBytes;
         Parallel.For(0, h, y =>
@@ -38,14 +38,8 @@ public static class SkinRetouch
             byte* px = p0 + (long)(y + rect.Top) * rowBytes + rect.Left * 4;
             for (int x = 0; x < w; x++, px += 4)
             {
-                float r = Linear[px[2]], g = Linear[px[1]], b = Linear[px[0]];
-                float fx = F((0.4124f * r + 0.3576f * g + 0.1805f * b) / 0.95047f);
-                float fy = F(0.2126f * r + 0.7152f * g + 0.0722f * b);
-                float fz = F((0.0193f * r + 0.1192f * g + 0.9505f * b) / 1.08883f);
-                int i = y * w + x;
-                lab.L[i] = (116 * fy - 16) / 100f;
-                lab.A[i] = 500 * (fx - fy) / 100f;
-                lab.B[i] = 200 * (fy - fz) / 100f;
+                float fy = F(0.2126f * Linear[px[2]] + 0.7152f * Linear[px[1]] + 0.0722f * Linear[px[0]]);
+                lab.L[y * w + x] = (116 * fy - 16) / 100f;
             }
         });
         return lab;
@@ -61,7 +55,7 @@ public static class SkinRetouch
         {
             var m = f.Mesh;
             float eye = MathF.Max(4, f.EyeDistance);
-            var oval = FaceOverlay.Oval.Select(i => Pt(m[i])).ToArray();
+            var oval = FaceOverlay.Oval.Select(i => FaceSlim.ii(m[i])).ToArray();
             float pad = 0.3f * eye;
             var rect = SKRectI.Intersect(
                 new SKRectI((int)(oval.Min(p => p.X) - pad), (int)(oval.Min(p => p.Y) - pad),
@@ -70,22 +64,22 @@ public static class SkinRetouch
             if (rect.Width < 8 || rect.Height < 8) continue;
 
             float feather = 0.06f * eye;
-            var down = Vector2.Normalize(Pt(m[152]) - Pt(m[10]));
+            var down = Vector2.Normalize(FaceSlim.ii(m[152]) - FaceSlim.ii(m[10]));
             // Evening: the oval without eyes, brows and lips.
             var mask = Paint(rect, feather, c =>
             {
                 Fill(c, oval, Solid);
                 foreach (var poly in new[] { FaceOverlay.RightEye, FaceOverlay.LeftEye, FaceOverlay.LipsOuter })
-                    Fill(c, poly.Select(i => Pt(m[i])).ToArray(), Erase);
+                    Fill(c, poly.Select(i => FaceSlim.ii(m[i])).ToArray(), Erase);
                 foreach (var brow in new[] { FaceOverlay.RightBrow, FaceOverlay.LeftBrow })
-                    Line(c, brow.Select(i => Pt(m[i])).ToArray(), 0.18f * eye, Erase);
+                    Line(c, brow.Select(i => FaceSlim.ii(m[i])).ToArray(), 0.18f * eye, Erase);
             });
             // Under-eye: a flat ellipse below each eye, the eye itself left out.
             var underEye = Paint(rect, feather, c =>
             {
                 foreach (var poly in new[] { FaceOverlay.RightEye, FaceOverlay.LeftEye })
                 {
-                    var pts = poly.Select(i => Pt(m[i])).ToArray();
+                    var pts = poly.Select(i => FaceSlim.ii(m[i])).ToArray();
                     float width = pts.Max(p => p.X) - pts.Min(p => p.X);
                     var centre = Centre(pts) + down * (0.28f * eye);
                     c.DrawOval(centre.X, centre.Y, 0.55f * width, 0.16f * eye, Solid);
@@ -95,8 +89,8 @@ public static class SkinRetouch
             // Sheen: the nose bridge and the chin above its tip.
             var sheen = Paint(rect, 1.5f * feather, c =>
             {
-                Line(c, FaceOverlay.NoseBridge.Select(i => Pt(m[i])).ToArray(), 0.14f * eye, Solid);
-                var chin = Vector2.Lerp(Pt(m[152]), Pt(m[17]), 0.4f);
+                Line(c, FaceOverlay.NoseBridge.Select(i => FaceSlim.ii(m[i])).ToArray(), 0.14f * eye, Solid);
+                var chin = Vector2.Lerp(FaceSlim.ii(m[152]), FaceSlim.ii(m[17]), 0.4f);
                 c.DrawCircle(chin.X, chin.Y, 0.2f * eye, Solid);
             });
             // Cheeks: a disc on each cheekbone.
@@ -238,7 +232,6 @@ public static class SkinRetouch
         c.DrawPath(path, stroke);
     }
 
-    private static Vector2 Pt(Vector3 v) => new(v.X, v.Y);
     private static Vector2 Centre(Vector2[] pts) => new(pts.Average(p => p.X), pts.Average(p => p.Y));
 
     /// <summary>Bilinear read of a plane of <paramref name="r"/>; zero outside it.</summary>
