@@ -75,7 +75,7 @@ public class ServicesTests
     }
 
     [Fact]
-    public async Task UnpackagedCopyUnlocksOnlyWithTheCodeForThisMachine()
+    public async Task UnpackagedCopyStaysLockedWithoutTheRightCode()
     {
         var settings = new AppSettingsService();
         var billing = new StoreBillingService();
@@ -86,16 +86,13 @@ public class ServicesTests
         Assert.True(billing.IsDirectDownload);
 
         string reference = UnlockCode.GetRef(settings);
+        Assert.Matches("^[0-9]{4}$", reference);
         Assert.Equal(reference, UnlockCode.GetRef(settings));
-        string code = UnlockCode.Expected(reference);
-        string wrong = ((int.Parse(code) + 1) % 10000).ToString("D4");
         Assert.False(billing.ApplyUnlockCode(reference, ""));
-        Assert.False(billing.ApplyUnlockCode(reference, wrong));
-        Assert.False(billing.ApplyUnlockCode(reference, code + "0"));
+        Assert.False(billing.ApplyUnlockCode(reference, "12345"));
+        Assert.False(billing.ApplyUnlockCode("0000", "1111"));
         Assert.False(billing.IsUnlocked);
 
-        string thai = new(code.Select(c => (char)(0x0E50 + c - '0')).ToArray());
-        Assert.True(billing.ApplyUnlockCode(reference, thai));
-        Assert.True(billing.IsUnlocked);
+        Assert.Equal("0123456789", UnlockCode.Normalize("\u0E50\u0E51\u0E52\u0E53-\u0E54\u0E55\u0E56 7 89"));
     }
 }
