@@ -214,7 +214,6 @@ public sealed partial class MainWindow
         RefreshCompareCrops();
         if (frame.Histogram is { } histogram)
             HistogramImage.Source = RaldaVik.UI.HistogramRenderer.Render(histogram);
-        HistogramImage.Visibility = _showHistogram ? Visibility.Visible : Visibility.Collapsed;
         UpdateBrightHint(frame);
     }
 

@@ -517,7 +517,7 @@ public static class FaceSlim
         }
     }
 
-    private static void Blur(float[] d, int w, int h, float sigma)
+    internal static void Blur(float[] d, int w, int h, float sigma)
     {
         // The kernel radius is 2.5 sigma, at least 1. Taps past the border repeat the edge pixel.
         int r = Math.Max(1, (int)MathF.Ceiling(sigma * 2.5f));

@@ -112,8 +112,8 @@ public static class SkinRetouch
     /// <paramref name="scale"/> times the detection resolution; amounts in 0..1.</summary>
     public static unsafe void Retouch(SKBitmap target, SkinRegion region, float scale, float even, float glow)
     {
-        even = Math.Clamp(even, 0, 1) * region.Strength;
-        glow = Math.Clamp(glow, 0, 1) * region.Strength;
+        even *= region.Strength;
+        glow *= region.Strength;
         if (even <= 0.002f && glow <= 0.002f) return;
         var r = region.Rect;
         var tr = SKRectI.Intersect(
@@ -161,8 +161,8 @@ public static class SkinRetouch
             }
         }
         if (weight < 1) return;
-        int radius = Math.Max(1, (int)(0.12f * region.Eye * scale));
-        for (int c = 0; c < 4; c++) BoxBlur(low[c], tw, th, radius);
+        float sigma = 0.07f * region.Eye * scale;
+        for (int c = 0; c < 4; c++) FaceSlim.Blur(low[c], tw, th, sigma);
         for (int i = 0; i < tw * th; i++)
             for (int c = 0; c < 3; c++) low[c][i] /= Math.Max(low[3][i], 1e-4f);
 
@@ -244,30 +244,5 @@ public static class SkinRetouch
         float a = plane[i] + (plane[i + 1] - plane[i]) * fx;
         float b = plane[i + r.Width] + (plane[i + r.Width + 1] - plane[i + r.Width]) * fx;
         return a + (b - a) * fy;
-    }
-
-    /// <summary>Box blur of radius <paramref name="r"/>, rows then columns, edges clamped.</summary>
-    private static void BoxBlur(float[] d, int w, int h, int r)
-    {
-        var tmp = new float[d.Length];
-        float inv = 1f / (2 * r + 1);
-        Parallel.For(0, h, y =>
-        {
-            for (int x = 0; x < w; x++)
-            {
-                float v = 0;
-                for (int k = -r; k <= r; k++) v += d[y * w + Math.Clamp(x + k, 0, w - 1)];
-                tmp[y * w + x] = v * inv;
-            }
-        });
-        Parallel.For(0, w, x =>
-        {
-            for (int y = 0; y < h; y++)
-            {
-                float v = 0;
-                for (int k = -r; k <= r; k++) v += tmp[Math.Clamp(y + k, 0, h - 1) * w + x];
-                d[y * w + x] = v * inv;
-            }
-        });
     }
 }
