@@ -17,7 +17,7 @@ public static class ColorScienceLut
     {
         var lut = new byte[256];
         for (int i = 0; i < 256; i++)
-            lut[i] = (byte)Math.Clamp((int)(i * mul), 0, 255);
+            lut[i] = (byte)Math.Clamp((int)MathF.Round(i * mul), 0, 255);
         return lut;
     }
 
@@ -53,7 +53,7 @@ public static class ColorScienceLut
                 if (lum < 80)
                 {
                     float factor = (80 - lum) / 80f;
-                    b = Math.Clamp((int)(b + (TealB[b] - b) * factor), 0, 255);
+                    b = Math.Clamp((int)MathF.Round(b + (TealB[b] - b) * factor), 0, 255);
                 }
 
                 if (isBgra)

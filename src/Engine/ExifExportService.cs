@@ -186,7 +186,7 @@ public static class ExifExportService
         // Values under 0.05 are left out. For example, 0.3 gives "+0.3 EV exposure compensation"
         // and -0.5 gives "-0.5 EV exposure compensation".
         if (MathF.Abs(adj.Exposure) >= 0.05f)
-            adjustments.Add($"{(adj.Exposure > 0 ? "+" : "")}{adj.Exposure:0.0} EV exposure compensation");
+            adjustments.Add($"{(adj.Exposure > 0 ? "+" : "")}{adj.Exposure.ToString("0.0", CultureInfo.InvariantCulture)} EV exposure compensation");
         // An intensity of 0.8 gives "preset intensity at 80%".
         if (MathF.Abs(adj.Intensity - 1f) >= 0.05f)
             adjustments.Add($"preset intensity at {adj.Intensity * 100f:0}%");

@@ -174,8 +174,9 @@ public static class FilmColorMatrix
         float[] m;
         if (preset.Params.IsNegative)
         {
-            // Negative stocks always apply in full; intensity is not blended in.
-            m = (float[])raw.Clone();
+            // Negative stocks always apply in full; intensity is not blended in. Their diagonal is
+            // inverted, so the sliders below start from the identity and act on the stock's output.
+            m = Identity();
         }
         else
         {
@@ -240,7 +241,7 @@ public static class FilmColorMatrix
             // Tint moves only the green offset, by 16 per unit.
             m[9] += t;
         }
-        return m;
+        return preset.Params.IsNegative ? PostConcat(raw, m) : m;
     }
 
     /// <summary>Converts a 255-space matrix to the 0-1 per-channel offset space used by SKColorFilter.FromColorMatrix.</summary>

@@ -732,7 +732,7 @@ public static class PhotoProcessor
             // Both maps come from this one quarter copy, taken before any glow is screened, so
             // bloom never picks up the halation.
             DrawParallel(quarter, canvas =>
-                canvas.DrawImage(srcImage, new SKRect(0, 0, w, h), new SKRect(0, 0, dw, dh), Upscale, srcPaint));
+                canvas.DrawImage(srcImage, new SKRect(0, 0, w, h), new SKRect(0, 0, dw, dh), Downscale, srcPaint));
         }
 
         SKBitmap? halDst = doHalation ? new SKBitmap(new SKImageInfo(dw, dh, SKColorType.Bgra8888, SKAlphaType.Premul)) : null;

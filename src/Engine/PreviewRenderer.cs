@@ -51,6 +51,7 @@ public sealed class PreviewRenderer
 
     public void Submit(PreviewRequest request)
     {
+        if (_stopped) return;
         // The queued request holds its own reference on the source. A replaced request gives its
         // reference back.
         request.Source.AddRef();
@@ -82,7 +83,13 @@ public sealed class PreviewRenderer
             // would stall that request.
             if (!signaled) await _signal.WaitAsync().ConfigureAwait(false);
             signaled = false;
-            if (_stopped) return;
+            if (_stopped)
+            {
+                // A request still pending gives its reference back, and the reused frame is freed.
+                lock (_lock) { _pending?.Source.Release(); _pending = null; }
+                _frame?.Dispose();
+                return;
+            }
 
             PreviewRequest? request;
             lock (_lock)

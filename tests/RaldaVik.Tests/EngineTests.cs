@@ -53,6 +53,29 @@ public class EngineTests
     }
 
     [Fact]
+    public void RaisingExposureBrightensANegativeLook()
+    {
+        var negative = FilmPresets.GetOrDefault("neg_true_color");
+        using var photo = TestImages.Gradient(64, 48);
+        float Mean(float exposure)
+        {
+            using var frame = new SKBitmap(photo.Info);
+            PhotoProcessor.RenderColorPreview(photo, frame, negative, new AdjustmentState { Exposure = exposure });
+            return PreviewRenderer.MeanLuma(frame);
+        }
+        Assert.True(Mean(1f) > Mean(0f) + 10);
+    }
+
+    [Fact]
+    public void DeepShadowsTakeATealLift()
+    {
+        using var bmp = new SKBitmap(new SKImageInfo(1, 1, SKColorType.Bgra8888, SKAlphaType.Premul));
+        bmp.SetPixel(0, 0, new SKColor(30, 30, 90));
+        ColorScienceLut.ApplyInPlace(bmp);
+        Assert.True(bmp.GetPixel(0, 0).Blue > 90);
+    }
+
+    [Fact]
     public async Task PreviewPresentsColourThenAnalog_AndANewerRequestReplacesOneNotStarted()
     {
         var frames = new List<(string Id, bool Analog, bool Histogram)>();
