@@ -17,6 +17,7 @@ public sealed class WrapPanel : Panel {
         double x = 0, y = 0, lineHeight = 0, usedWidth = 0;
         foreach (UIElement child in Children) {
             child.Measure(new Size(maxWidth, double.PositiveInfinity));
+            if (child.Visibility == Visibility.Collapsed) continue;
             Size size = child.DesiredSize;
             // x > 0 keeps a child wider than the panel on its own row instead of leaving an empty
             // row before it.
@@ -37,6 +38,7 @@ public sealed class WrapPanel : Panel {
     protected override Size ArrangeOverride(Size finalSize) {
         double x = 0, y = 0, lineHeight = 0;
         foreach (UIElement child in Children) {
+            if (child.Visibility == Visibility.Collapsed) continue;
             Size size = child.DesiredSize;
             // Must match the wrap test in MeasureOverride, or rows land differently from the
             // measured height.
