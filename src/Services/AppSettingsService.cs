@@ -157,9 +157,9 @@ public sealed class AppSettingsService {
         bool changed = false;
         for (int g = 0; g < SharedGroups.Length; g++) {
             string diskGroup = GroupJson(disk, g);
-            bool mineChanged = GroupJson(mine, g) != _baseline[g];
+            bool mineChanged = GroupJson(mine, g) != _baseline[g] || _unwritten[g];
             // Disk wins only for groups untouched here since the baseline. Local edits win until
-            // they are saved.
+            // they are written.
             if (!mineChanged && diskGroup != GroupJson(mine, g)) {
                 foreach (string name in SharedGroups[g]) {
                     var prop = typeof(AppSettingsData).GetProperty(name)!;

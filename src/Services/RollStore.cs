@@ -106,17 +106,17 @@ public sealed class RollStore {
         try {
             // Read, edit and write happen in one mutex hold, so concurrent changes from other
             // processes are not lost.
-            List<RollRecord> list = Read();
+            List<RollRecord> list = Read(throwOnError: true);
             edit(list);
             string tmp = $"{_file}.{Environment.ProcessId}.tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(list, JsonOpts));
             File.Move(tmp, _file, true);
         } catch { /* best-effort*/ } finally { _mutex.ReleaseMutex(); }
     }
-    private List<RollRecord> Read() {
+    private List<RollRecord> Read(bool throwOnError = false) {
         try {
             return File.Exists(_file) ? JsonSerializer.Deserialize<List<RollRecord>>(File.ReadAllText(_file), JsonOpts) ?? [] : [];
-        } catch {
+        } catch when (!throwOnError) {
             return [];
         }
     }

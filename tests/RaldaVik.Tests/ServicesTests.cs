@@ -48,6 +48,12 @@ public class ServicesTests
         Assert.Equal("Local edit", second.Data.PhotographerName);
         Assert.Equal(95, second.Data.JpegQuality);   // same group as the local edit: not taken
         Assert.False(second.RefreshShared());
+
+        // A save that could not be written keeps its edit through the next refresh.
+        Directory.CreateDirectory(Path.Combine(AppPaths.DataDir, $"settings.json.{Environment.ProcessId}.tmp"));
+        second.SaveNow();
+        Assert.False(second.RefreshShared());
+        Assert.Equal("Local edit", second.Data.PhotographerName);
     }
 
     [Fact]
@@ -68,6 +74,13 @@ public class ServicesTests
         Assert.Equal((id, 0.3f), (roll.Id, roll.Look.Warmth));
         using (var small = SKBitmap.Decode(store.ThumbPath(roll.Frames[0])))
             Assert.Equal((RollStore.ThumbEdge, RollStore.ThumbEdge / 2), (small.Width, small.Height));
+
+        // A damaged rolls.json is left as it is, not replaced by an empty history.
+        string file = Path.Combine(AppPaths.DataDir, "rolls", "rolls.json"), saved = File.ReadAllText(file);
+        File.WriteAllText(file, saved[..^3]);
+        store.Remove(id);
+        Assert.Equal(saved[..^3], File.ReadAllText(file));
+        File.WriteAllText(file, saved);
 
         store.Remove(id);
         Assert.Empty(store.Load());
