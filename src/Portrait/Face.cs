@@ -30,9 +30,10 @@ public sealed class FaceEngine : IDisposable
 
     public FaceEngine(string modelDir)
     {
-        var opt = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        using var opt = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
         _detector = new InferenceSession(Path.Combine(modelDir, "face_detection_yunet_2023mar.onnx"), opt);
-        _mesh = new InferenceSession(Path.Combine(modelDir, "face_mesh_v2_256.onnx"), opt);
+        try { _mesh = new InferenceSession(Path.Combine(modelDir, "face_mesh_v2_256.onnx"), opt); }
+        catch { _detector.Dispose(); throw; }
         // The mesh input name is read from the model. The detector input is always bound as
         // "input".
         _meshInput = _mesh.InputMetadata.Keys.First();

@@ -345,7 +345,7 @@ public static class FaceSlim
             if (fm < 0.5f) return null;
             thr = Math.Max(0.3f, 0.12f * fm);
         }
-        else thr /= MathF.Sqrt(2);   // an explicit threshold comes with the same value in both components
+        else thr *= MathF.Sqrt(2);   // an explicit threshold comes with the same value in both components
         var band = new SKBitmap(new SKImageInfo(w, h, SKColorType.Alpha8, SKAlphaType.Premul));
         using (var c = new SKCanvas(band))
         {
