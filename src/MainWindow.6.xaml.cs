@@ -1,5 +1,0 @@
-namespace RaldaVik;
-
-public sealed partial class MainWindow
-{
-}
