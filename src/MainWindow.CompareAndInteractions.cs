@@ -30,8 +30,8 @@ public sealed partial class MainWindow
         // Handled even when Develop is disabled, so the key is not passed on.
         if (ctrl && e.Key == VirtualKey.S) { if (DevelopButton.IsEnabled) DevelopButton_Click(sender, new RoutedEventArgs()); e.Handled = true; return; }
         if (ctrl && e.Key == VirtualKey.R && !_isDeveloping) { RollsButton_Click(sender, new RoutedEventArgs()); e.Handled = true; return; }
-        if (ctrl && (e.Key == VirtualKey.Add || e.Key == (VirtualKey)187)) { StepZoom(+1); e.Handled = true; return; }   // + / =
-        if (ctrl && (e.Key == VirtualKey.Subtract || e.Key == (VirtualKey)189)) { StepZoom(-1); e.Handled = true; return; } // -
+        if (ctrl && (e.Key == VirtualKey.Add || e.Key == KeyPlus)) { StepZoom(+1); e.Handled = true; return; }   // + / =
+        if (ctrl && (e.Key == VirtualKey.Subtract || e.Key == KeyMinus)) { StepZoom(-1); e.Handled = true; return; } // -
         if (ctrl && (e.Key == VirtualKey.Number0 || e.Key == VirtualKey.NumberPad0)) { ResetZoom(); e.Handled = true; return; } // 0
         if (ctrl && e.Key == VirtualKey.B) { SetFilmPanelVisible(FilmPanel.Visibility != Visibility.Visible); e.Handled = true; return; }
         // Unmatched Ctrl combinations end here so Ctrl+A or Ctrl+C never trigger the single-key
@@ -47,8 +47,8 @@ public sealed partial class MainWindow
             case VirtualKey.R: RotateBtn_Click(sender, new RoutedEventArgs()); e.Handled = true; break;
             case VirtualKey.F: FavoriteBtn_Click(sender, new RoutedEventArgs()); e.Handled = true; break;
             case VirtualKey.Number0 or VirtualKey.NumberPad0: ResetZoom(); e.Handled = true; break;        // 0
-            case VirtualKey.Add or (VirtualKey)187: StepZoom(+1); e.Handled = true; break;
-            case VirtualKey.Subtract or (VirtualKey)189: StepZoom(-1); e.Handled = true; break;
+            case VirtualKey.Add or KeyPlus: StepZoom(+1); e.Handled = true; break;
+            case VirtualKey.Subtract or KeyMinus: StepZoom(-1); e.Handled = true; break;
             case VirtualKey.Left or VirtualKey.Up: CycleVisiblePreset(-1); e.Handled = true; break;
             case VirtualKey.Right or VirtualKey.Down: CycleVisiblePreset(+1); e.Handled = true; break;
         }

@@ -350,7 +350,7 @@ public sealed partial class MainWindow
         // enabled at the limits.
         ZoomLevelText.Text = _zoom <= 1.01 ? "Fit" : $"{_zoom * 100:0}%";
         ZoomOutBtn.IsEnabled = _zoom > 1.01;
-        ZoomInBtn.IsEnabled = _zoom < 5.99;
+        ZoomInBtn.IsEnabled = _zoom < MaxZoom - 0.01;
         UpdatePhotoCursor();
     }
 

@@ -424,8 +424,8 @@ public sealed partial class MainWindow : Window
 
             // ~12 MB per photo, or the average of recently saved photos when there are any.
             var recent = (await Task.Run(Rolls.Load))
-                .SelectMany(r => r.Frames).Select(f => f.Bytes).Where(b => b > 0).Take(CompareWidth).ToList();
-            // Uses the mean size of up to CompareWidth frames with a known size, or 12 MiB when
+                .SelectMany(r => r.Frames).Select(f => f.Bytes).Where(b => b > 0).Take(200).ToList();
+            // Uses the mean size of up to 200 frames with a known size, or 12 MiB when
             // there are none.
             long typical = recent.Count > 0 ? (long)recent.Average() : 12L << 20;
             long need = typical * count;

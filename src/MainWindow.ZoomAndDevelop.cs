@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         // zooming in stays at 6. Below the first step, zooming out yields 1, which ZoomAt turns
         // into a reset.
         var target = direction > 0
-            ? System.Linq.Enumerable.FirstOrDefault(ZoomSteps, z => z > _zoom + 0.01, 6.0)
+            ? System.Linq.Enumerable.FirstOrDefault(ZoomSteps, z => z > _zoom + 0.01, MaxZoom)
             : System.Linq.Enumerable.LastOrDefault(ZoomSteps, z => z < _zoom - 0.01, 1.0);
         ZoomAt(target, new Point(ViewportContainer.ActualWidth / 2, ViewportContainer.ActualHeight / 2));
     }
@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
 
     private void ZoomAt(double zoom, Point anchor)
     {
-        zoom = Math.Clamp(zoom, 1.0, 6.0);
+        zoom = Math.Clamp(zoom, 1.0, MaxZoom);
         // Snapping to Fit also zeroes the translation, so no leftover offset survives at 1×.
         if (zoom <= 1.01) { ResetZoom(); return; }
         double cx = anchor.X - ViewportContainer.ActualWidth / 2;   // zoom around this viewport point

@@ -85,7 +85,6 @@ public sealed partial class MainWindow
     {
         // ProtectedCursor is not public, so it is reached through reflection; if it is not found,
         // or setting it throws, the buttons keep the default cursor.
-        var cursor = typeof(UIElement).GetProperty("ProtectedCursor", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         foreach (var btn in new[] { CompareCleanBtn, CompareAnalogBtn })
         {
             // handledEventsToo is true because Button handles pointer presses itself for Click,
@@ -95,7 +94,7 @@ public sealed partial class MainWindow
             btn.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(ComparePointerReleased), true);
             // Capture loss ends the gesture exactly like a release.
             btn.AddHandler(UIElement.PointerCaptureLostEvent, new PointerEventHandler(ComparePointerReleased), true);
-            try { cursor?.SetValue(btn, Microsoft.UI.Input.InputSystemCursor.Create(Microsoft.UI.Input.InputSystemCursorShape.Hand)); } catch { }
+            try { CursorProperty?.SetValue(btn, Microsoft.UI.Input.InputSystemCursor.Create(Microsoft.UI.Input.InputSystemCursorShape.Hand)); } catch { }
         }
         ToolTipService.SetToolTip(CompareCleanBtn, "Click to use Clean · drag to look around the photo");
         ToolTipService.SetToolTip(CompareAnalogBtn, "Click to use Analog · drag to look around the photo");
@@ -125,11 +124,11 @@ public sealed partial class MainWindow
         if (!_compareDragging && dx * dx + dy * dy < 25) return; // 5pt dead zone so a click stays a click
         _compareDragging = true;
         // RootGrid-relative, so no rail transform to undo; one uniform factor for both axes.
-        double bitmapPerPoint = 200.0 / CompareCleanImage.ActualWidth;
+        double bitmapPerPoint = CompareWidth / CompareCleanImage.ActualWidth;
         // Before layout ActualWidth is 0 and the factor is infinite. The fallback assumes a 140pt
         // thumbnail: 200/140 ≈ 1.43 bitmap pixels per point, so a 10pt drag moves the region about
         // 14 pixels.
-        if (double.IsNaN(bitmapPerPoint) || double.IsInfinity(bitmapPerPoint) || bitmapPerPoint <= 0) bitmapPerPoint = 200.0 / 140.0;
+        if (double.IsNaN(bitmapPerPoint) || double.IsInfinity(bitmapPerPoint) || bitmapPerPoint <= 0) bitmapPerPoint = CompareWidth / 140.0;
         var bitmap = _source.Bitmap;
         int w = _compareDragStart.Width, h = _compareDragStart.Height;
         // Math.Max keeps the upper bound at least 0 when the region is wider than the bitmap,
