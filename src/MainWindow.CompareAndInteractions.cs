@@ -130,10 +130,10 @@ public sealed partial class MainWindow
         // log2(0.85) ≈ -0.234, which rounds to -0.25 EV.
         var target = mean - 0.6f * lift;
         // Both values must be above 1 so the log ratio stays finite and meaningful.
-        var gainDb = mean > 1f && target > 1f ? MathF.Log2(target / mean) : -0.3f;       // the value used if the signal is missing/bogus
+        var gainEv = mean > 1f && target > 1f ? MathF.Log2(target / mean) : -0.3f;       // the value used if the signal is missing/bogus
         // Snapped to 0.05 EV steps and clamped to [-1, -0.1], so the hint always lowers exposure,
         // by at least 0.1 EV.
-        _brightHintEv = Math.Clamp(MathF.Round(gainDb / 0.05f) * 0.05f, -1f, -0.1f);
+        _brightHintEv = Math.Clamp(MathF.Round(gainEv / 0.05f) * 0.05f, -1f, -0.1f);
         ToolTipService.SetToolTip(BrightHintDot, $"This photo is a little bright with this film. Click to lower Exposure ({_brightHintEv:+0.00;-0.00} EV).");
         var freshlyShown = BrightHintDot.Visibility != Visibility.Visible;
         BrightHintDot.Visibility = Visibility.Visible;

@@ -106,9 +106,9 @@ public sealed partial class MainWindow
         if (resetSliders)
         {
             // Template defaults; the analog amount and portrait settings survive switching presets.
-            float analog = _adj.AnalogAmount, els = _adj.EvenSkin, sg = _adj.SkinGlow, fs = _adj.FaceSlim, cn = _adj.Chin, jw = _adj.Jawline;
+            float analog = _adj.AnalogAmount, evenSkin = _adj.EvenSkin, skinGlow = _adj.SkinGlow, faceSlim = _adj.FaceSlim, chin = _adj.Chin, jawline = _adj.Jawline;
             _adj.Reset();
-            _adj.AnalogAmount = analog; _adj.EvenSkin = els; _adj.SkinGlow = sg; _adj.FaceSlim = fs; _adj.Chin = cn; _adj.Jawline = jw;
+            _adj.AnalogAmount = analog; _adj.EvenSkin = evenSkin; _adj.SkinGlow = skinGlow; _adj.FaceSlim = faceSlim; _adj.Chin = chin; _adj.Jawline = jawline;
             SyncSlidersFromState();
         }
 

@@ -496,8 +496,7 @@ public sealed partial class MainWindow
                 {
                     // Focus on the largest face; the analysis ran at preview size.
                     var scale = (float)source.Bitmap.Width / analysis.Width;
-                    var face = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderByDescending(
-                        System.Linq.Enumerable.Select(analysis.Faces, f => f.Box), b => b.Width * b.Height));
+                    var face = analysis.Faces.Select(f => f.Box).OrderByDescending(b => b.Width * b.Height).First();
                     ApplyFaceFocus(new SkiaSharp.SKRect(face.Left * scale, face.Top * scale, face.Right * scale, face.Bottom * scale));
                 }
                 PortraitStatusText.Text = analysis is null
@@ -731,14 +730,14 @@ public sealed partial class MainWindow
 
         // The target is reused across frames, so keep one bitmap per control and just
         // overwrite its pixels.
-        if (target.Source is not WriteableBitmap target2
-            || target2.PixelWidth != _compareRegion.Width
-            || target2.PixelHeight != _compareRegion.Height)
+        if (target.Source is not WriteableBitmap bitmap
+            || bitmap.PixelWidth != _compareRegion.Width
+            || bitmap.PixelHeight != _compareRegion.Height)
         {
-            target2 = new WriteableBitmap(_compareRegion.Width, _compareRegion.Height);
-            target.Source = target2;
+            bitmap = new WriteableBitmap(_compareRegion.Width, _compareRegion.Height);
+            target.Source = bitmap;
         }
-        BitmapInterop.CopyRegion(from, _compareRegion, target2);
+        BitmapInterop.CopyRegion(from, _compareRegion, bitmap);
     }
 
     private void RefreshCompareCrops()

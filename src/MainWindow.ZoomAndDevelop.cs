@@ -58,8 +58,8 @@ public sealed partial class MainWindow : Window
         // zooming in stays at 6. Below the first step, zooming out yields 1, which ZoomAt turns
         // into a reset.
         var target = direction > 0
-            ? System.Linq.Enumerable.FirstOrDefault(ZoomSteps, z => z > _zoom + 0.01, MaxZoom)
-            : System.Linq.Enumerable.LastOrDefault(ZoomSteps, z => z < _zoom - 0.01, 1.0);
+            ? ZoomSteps.FirstOrDefault(z => z > _zoom + 0.01, MaxZoom)
+            : ZoomSteps.LastOrDefault(z => z < _zoom - 0.01, 1.0);
         ZoomAt(target, new Point(ViewportContainer.ActualWidth / 2, ViewportContainer.ActualHeight / 2));
     }
 
@@ -222,11 +222,11 @@ public sealed partial class MainWindow : Window
         ModeCleanBtn.Background = _analogMode ? TransparentBrush : SegmentOnBrush;
         ModeCleanBtn.Foreground = _analogMode ? TextLowBrush : TextHighBrush;
         // the Clean | Analog A/B comparison frames track the mode while it's open
-        CompareCleanFrame.BorderBrush = _analogMode ? TransparentBrush : (Brush)AccentBrush;
-        CompareAnalogFrame.BorderBrush = _analogMode ? (Brush)AccentBrush : TransparentBrush;
+        CompareCleanFrame.BorderBrush = _analogMode ? TransparentBrush : AccentBrush;
+        CompareAnalogFrame.BorderBrush = _analogMode ? AccentBrush : TransparentBrush;
         // …and so do the two choices on the pre-develop Welcome screen, which previews either mode
-        WelcomeCleanBtn.BorderBrush = _analogMode ? TransparentBrush : (Brush)AccentBrush;
-        WelcomeAnalogBtn.BorderBrush = _analogMode ? (Brush)AccentBrush : TransparentBrush;
+        WelcomeCleanBtn.BorderBrush = _analogMode ? TransparentBrush : AccentBrush;
+        WelcomeAnalogBtn.BorderBrush = _analogMode ? AccentBrush : TransparentBrush;
         WelcomeCleanBtn.Foreground = _analogMode ? TextMidBrush : TextHighBrush;
         WelcomeAnalogBtn.Foreground = _analogMode ? TextHighBrush : TextMidBrush;
         UpdateSliderReadouts();
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
                     _settings.Data.ExportFormat, _settings.Data.JpegQuality,
                     _settings.Data.PhotographerName, _settings.Data.KeepCameraInfo,
                     _settings.Data.LastExportFolder,
-                    string.Join(";", System.Linq.Enumerable.Select(_batchPaths, p => p + "@" + RotationOf(p))));
+                    string.Join(";", _batchPaths.Select(p => p + "@" + RotationOf(p))));
 
     private void UpdateDevelopButtonLabel()
     {
@@ -417,8 +417,8 @@ public sealed partial class MainWindow : Window
         AdjustmentState adjSnapshot = _adj.Clone();
         // These are copies, so adding, removing or rotating photos mid-run does not disturb the
         // loop or its indexes.
-        var paths = System.Linq.Enumerable.ToList(_batchPaths);
-        var rotations = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(paths, RotationOf));
+        var paths = _batchPaths.ToList();
+        var rotations = paths.Select(RotationOf).ToList();
         string ext = string.Equals(exportOpts.Format, "PNG", StringComparison.OrdinalIgnoreCase) ? ".png" : ".jpg";
         bool batch = paths.Count > 1;
 

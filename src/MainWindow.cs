@@ -408,7 +408,7 @@ public sealed partial class MainWindow
             return FilmPresets.All.Prepend(FilmPresets.Original)
                 .Where(p => p.DisplayName.Contains(q, StringComparison.OrdinalIgnoreCase) || p.Id.Contains(q, StringComparison.OrdinalIgnoreCase));
         }
-        IEnumerable<FilmPreset> set = _activeCategoryKey switch
+        return _activeCategoryKey switch
         {
             "FAVORITES" => FilmPresetsById(_settings.Data.FavoritePresetIds),
             "RECENT" => FilmPresetsById(_settings.Data.RecentPresetIds),
@@ -417,6 +417,5 @@ public sealed partial class MainWindow
                 ? FilmPresetsById(cat.PresetIds)
                 : FilmPresetsById(Array.Empty<string>())
         };
-        return set;
     }
 }
