@@ -249,8 +249,8 @@ public sealed class FaceEngine : IDisposable
         float yaw = MathF.Atan2(right.Z, MathF.Sqrt(right.X * right.X + right.Y * right.Y));
         float pitch = -MathF.Atan2(down.Z, MathF.Sqrt(down.X * down.X + down.Y * down.Y));
         const float rad = 180 / MathF.PI;
-        // Subtracting -8 adds 8 degrees to pitch.
-        return (yaw * rad, pitch * rad - -8f, roll * rad);
+        // Pitch carries a fixed 8 degree offset.
+        return (yaw * rad, pitch * rad + 8f, roll * rad);
     }
 
     private static SKBitmap Draw(int w, int h, Action<SKCanvas> draw)
@@ -282,10 +282,10 @@ public sealed class FaceEngine : IDisposable
                 for (int x = 0; x < w; x++)
                 {
                     int i = y * w + x;
-                    float r = row[x * 4] * scale, g = row[x * 4 + 1] * scale, b = row[x * 4 + 2] * scale;
-                    buf[i] = bgr ? r : b;
+                    float b = row[x * 4] * scale, g = row[x * 4 + 1] * scale, r = row[x * 4 + 2] * scale;
+                    buf[i] = bgr ? b : r;
                     buf[plane + i] = g;
-                    buf[2 * plane + i] = bgr ? b : r;
+                    buf[2 * plane + i] = bgr ? r : b;
                 }
             }
         }

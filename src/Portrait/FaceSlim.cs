@@ -26,7 +26,7 @@ public static class FaceSlim
     {
         float ty = 1 - SkinRetouch.SmoothStep(35, 50, MathF.Abs(f.Yaw));
         float tp = 1 - SkinRetouch.SmoothStep(20, 35, MathF.Abs(f.Pitch));
-        float td = 1 - SkinRetouch.SmoothStep(0.03f, ChinUp, f.Drift);
+        float td = 1 - SkinRetouch.SmoothStep(0.03f, 0.05f, f.Drift);
         // Slimming fades as yaw leaves 35..50, pitch leaves 20..35 or drift leaves 0.03..0.05. It
         // is also capped by SizeTrust.
         return MathF.Min(MathF.Min(ty, tp), MathF.Min(td, f.SizeTrust));
@@ -61,14 +61,14 @@ public static class FaceSlim
         var rightN = Vector3.Normalize(axis);
         // Multiplying the sum by 0.25 gives the mean of the four points, which is the reference
         // for lateral offsets.
-        Vector3 chinC = (m[168] + m[6] + m[152] + m[10]) * ChinNarrow;
+        Vector3 chinC = (m[168] + m[6] + m[152] + m[10]) * 0.25f;
         var eyeMid = (m[33] + m[263]) * 0.5f;
         var downV = m[152] - eyeMid;
         float downLen = downV.Length();
         if (downLen < 4) return null;
         var downN = downV / downLen;
         var (gainA, jawA) = Shape(f);
-        var oval = FaceOverlay.Oval.Select(i => ii(m[i])).ToArray();
+        var oval = FaceOverlay.Oval.Select(i => Flatten(m[i])).ToArray();
         var centre2 = new Vector2(oval.Average(p => p.X), oval.Average(p => p.Y));
         Vector2[] ring(Vector2 scale) => oval.Select(p => p + Vector2.Normalize(p - centre2) * scale).ToArray();
         var marg = ring(new(0.55f * eye));
@@ -104,19 +104,19 @@ public static class FaceSlim
                 // The weight ramps from just above the eye line (lat −0.05) to full at 0.35 of the
                 // eye-to-chin length. It then drops to half over the last 15 % toward the chin,
                 // which the chin field handles.
-                float down = SkinRetouch.SmoothStep(-0.05f, JawDepth, lat)
+                float down = SkinRetouch.SmoothStep(-0.05f, 0.35f, lat)
                            * (1 - 0.5f * SkinRetouch.SmoothStep(0.85f, 1f, lat));
                 // The jaw bias boosts the gain only over lat 0.45..0.8 and fades by the chin; the
                 // result is capped at 1.4. For example, gain 1.3 with bias 0.3 gives 1.69, which
                 // is clamped to 1.4.
-                float side2 = MathF.Min(1.4f, gainA * (1 + jawA * SkinRetouch.SmoothStep(0.45f, 0.8f, lat)
+                float sideGain = MathF.Min(1.4f, gainA * (1 + jawA * SkinRetouch.SmoothStep(0.45f, 0.8f, lat)
                                                                 * (1 - SkinRetouch.SmoothStep(0.9f, 1f, lat))));
                 float d = Vector3.Dot(p3 - chinC, rightN);
                 // The move is proportional to the signed lateral offset and points back across it.
-                // For example, an offset of 50 px with side2 = 1 and down = 1 moves the point 3.5
+                // For example, an offset of 50 px with sideGain = 1 and down = 1 moves the point 3.5
                 // px inward.
-                var mv = -rightN * d * MaxNarrow * side2 * down;
-                pts.Add((ii(p3), onLeft == (side == 0)
+                var mv = -rightN * d * MaxNarrow * sideGain * down;
+                pts.Add((Flatten(p3), onLeft == (side == 0)
                     ? new Vector2(mv.X, mv.Y) : Vector2.Zero));
             }
             // Two rings 0.55 and 0.75 eye outside the oval are pinned, so the cheek pull dies off
@@ -145,7 +145,7 @@ public static class FaceSlim
                 mv = -rightN * d * ChinNarrow * SkinRetouch.SmoothStep(0.72f, 0.95f, lat)
                    - downN * (downLen * ChinUp) * SkinRetouch.SmoothStep(0.8f, 1f, lat);
             }
-            cpts.Add((ii(p3), new Vector2(mv.X, mv.Y)));
+            cpts.Add((Flatten(p3), new Vector2(mv.X, mv.Y)));
         }
         foreach (var p in marg) cpts.Add((p, Vector2.Zero));
         foreach (var p in marg2) cpts.Add((p, Vector2.Zero));
@@ -159,14 +159,14 @@ public static class FaceSlim
             // The oval itself stays fixed. Two points further out along the centroid ray, at
             // JawDepth and 0.7 eye distances, move up by JawLift·eye·g. With eye = 60 that is 9 px
             // at rings 21 and 42 px out.
-            jpts.Add((ii(m[i]), Vector2.Zero));
+            jpts.Add((Flatten(m[i]), Vector2.Zero));
             float lat = Lat(m[i]);
             // g is zero above 60 % of the way to the chin, so only the lower jaw is lifted.
             float g = SkinRetouch.SmoothStep(0.6f, 0.95f, lat);
-            var dir = Vector2.Normalize(ii(m[i]) - centre2);
+            var dir = Vector2.Normalize(Flatten(m[i]) - centre2);
             var mv = up * (JawLift * eye * g);
-            jpts.Add((ii(m[i]) + dir * (JawDepth * eye), mv));
-            jpts.Add((ii(m[i]) + dir * (0.7f * eye), mv));
+            jpts.Add((Flatten(m[i]) + dir * (JawDepth * eye), mv));
+            jpts.Add((Flatten(m[i]) + dir * (0.7f * eye), mv));
         }
         foreach (var p in fit) jpts.Add((p, Vector2.Zero));
         var jawF = SolveField(jpts);
@@ -191,8 +191,8 @@ public static class FaceSlim
         };
         // Chin risk is the larger of the strain-line risk and the clutter share. The stored chin
         // field is already damped by that risk.
-        if (chinF != null) { reg.LineRiskChin = Math.Max(LineRisk(L.L, rect, oval, chinF.Value, step, gw, eye, true), EdgeClutter(L.L, rect, oval, chinF.Value, step, gw, eye)); (reg.ChinDx, reg.ChinDy) = ChinField(chinF.Value, 1 - 0.85f * reg.LineRiskChin); }
-        if (jawF != null) { reg.LineRiskJaw = Math.Max(LineRisk(L.L, rect, oval, jawF.Value, step, gw, eye, true), reg.Clutter = EdgeClutter(L.L, rect, oval, jawF.Value, step, gw, eye)); (reg.JawDx, reg.JawDy) = ChinField(jawF.Value, 1 - 0.85f * reg.LineRiskJaw); }
+        if (chinF != null) { reg.LineRiskChin = Math.Max(LineRisk(L.L, rect, oval, chinF.Value, step, gw, eye, true), EdgeClutter(L.L, rect, oval, chinF.Value, step, gw, eye)); (reg.ChinDx, reg.ChinDy) = ScaleField(chinF.Value, 1 - 0.85f * reg.LineRiskChin); }
+        if (jawF != null) { reg.LineRiskJaw = Math.Max(LineRisk(L.L, rect, oval, jawF.Value, step, gw, eye, true), reg.Clutter = EdgeClutter(L.L, rect, oval, jawF.Value, step, gw, eye)); (reg.JawDx, reg.JawDy) = ScaleField(jawF.Value, 1 - 0.85f * reg.LineRiskJaw); }
         return reg;
 
         // Position along the eye-to-chin axis: 0 at the eyes, 1 at the chin.
@@ -209,13 +209,13 @@ public static class FaceSlim
             foreach (var (p, v) in moves) Hold(p, v);
             // Eyes, brows, nose and lips are pinned in every field, and so are other faces'
             // features that fall inside this rectangle. This is so neighbouring faces never warp.
-            foreach (int i in Locked) Hold(ii(m[i]), Vector2.Zero);
+            foreach (int i in Locked) Hold(Flatten(m[i]), Vector2.Zero);
             foreach (var other in all)
             {
                 if (ReferenceEquals(other, f)) continue;
                 foreach (int i in FaceOverlay.Oval.Concat(Locked))
                 {
-                    var o = ii(other.Mesh[i]);
+                    var o = Flatten(other.Mesh[i]);
                     if (o.X > rect.Left && o.X < rect.Right && o.Y > rect.Top && o.Y < rect.Bottom) Hold(o, Vector2.Zero);
                 }
             }
@@ -390,8 +390,8 @@ public static class FaceSlim
             {
                 int i = y * gw + x;
                 float ax = Math.Abs(field.dx[i + 1] - field.dx[i - 1]), ay = Math.Abs(field.dx[i + gw] - field.dx[i - gw]);
-                float bx_ = Math.Abs(field.dy[i + 1] - field.dy[i - 1]), by_ = Math.Abs(field.dy[i + gw] - field.dy[i - gw]);
-                str[i] = Math.Max(Math.Max(ax, ay), Math.Max(bx_, by_)) / (2f * step);
+                float bx = Math.Abs(field.dy[i + 1] - field.dy[i - 1]), by = Math.Abs(field.dy[i + gw] - field.dy[i - gw]);
+                str[i] = Math.Max(Math.Max(ax, ay), Math.Max(bx, by)) / (2f * step);
                 peak = Math.Max(peak, str[i]);
             }
         if (peak < 0.02f) return null;
@@ -425,7 +425,7 @@ public static class FaceSlim
         // A band under 50 pixels returns no clutter instead of a noisy ratio.
         if (total < 50) return 0;
         // The clutter rises from none at 15 % of band pixels with a clear edge to full at 45 %.
-        return SkinRetouch.SmoothStep(JawLift, 0.45f, (float)seams / total);
+        return SkinRetouch.SmoothStep(0.15f, 0.45f, (float)seams / total);
     }
 
     /// <summary>Warps the region into target at scale k, with slim, chin and jaw
@@ -475,11 +475,11 @@ public static class FaceSlim
                 byte* row = p0 + (y + tr.Top) * rowBytes;
                 // This maps the target pixel centre back to source coordinates, then to grid
                 // units.
-                float ryz = ((y + tr.Top + .5f) / k - r.Rect.Top) / r.Step;
+                float gy = ((y + tr.Top + .5f) / k - r.Rect.Top) / r.Step;
                 for (int x = 0; x < tw; x++)
                 {
                     float gx = ((x + tr.Left + .5f) / k - r.Rect.Left) / r.Step;
-                    float mx = Grid(gx0, r, gx, ryz), my = Grid(gy0, r, gx, ryz);
+                    float mx = Grid(gx0, r, gx, gy), my = Grid(gy0, r, gx, gy);
                     // Near-zero moves leave the pixel as it is, which skips resampling blur.
                     if (Math.Abs(mx) + Math.Abs(my) < .01f) continue;
                     // inverse: the source for destination x is W(x+m)
@@ -543,7 +543,7 @@ public static class FaceSlim
         public static Tps? Fit(List<Vector2> pts, List<float> vx, List<float> vy, float smooth)
         {
             int n = pts.Count;
-            var t = new Tps { _ox = (float)pts.Average(p => p.X), _oy = (float)pts.Average(p => p.Y) };
+            var t = new Tps { _ox = pts.Average(p => p.X), _oy = pts.Average(p => p.Y) };
             // Points are centred and scaled by their largest axis offset (at least 1). This keeps
             // the r² log r² terms well scaled; the smoothing is rescaled to match.
             t._s = Math.Max(1, pts.Max(p => Math.Max(Math.Abs(p.X - t._ox), Math.Abs(p.Y - t._oy))));
@@ -632,10 +632,10 @@ public static class FaceSlim
     }
 
     /// <summary>Field with both components scaled by a factor.</summary>
-    internal static (float[] dx, float[] dy) ChinField((float[] dx, float[] dy) f, float s)
+    internal static (float[] dx, float[] dy) ScaleField((float[] dx, float[] dy) f, float s)
         => (f.dx.Select(v => v * s).ToArray(), f.dy.Select(v => v * s).ToArray());
 
     /// <summary>Drops the depth of a mesh point.</summary>
-    internal static Vector2 ii(Vector3 v) => new(v.X, v.Y);
+    internal static Vector2 Flatten(Vector3 v) => new(v.X, v.Y);
 
 }

@@ -55,7 +55,7 @@ public static class SkinRetouch
         {
             var m = f.Mesh;
             float eye = MathF.Max(4, f.EyeDistance);
-            var oval = FaceOverlay.Oval.Select(i => FaceSlim.ii(m[i])).ToArray();
+            var oval = FaceOverlay.Oval.Select(i => FaceSlim.Flatten(m[i])).ToArray();
             float pad = 0.3f * eye;
             var rect = SKRectI.Intersect(
                 new SKRectI((int)(oval.Min(p => p.X) - pad), (int)(oval.Min(p => p.Y) - pad),
@@ -64,22 +64,22 @@ public static class SkinRetouch
             if (rect.Width < 8 || rect.Height < 8) continue;
 
             float feather = 0.06f * eye;
-            var down = Vector2.Normalize(FaceSlim.ii(m[152]) - FaceSlim.ii(m[10]));
+            var down = Vector2.Normalize(FaceSlim.Flatten(m[152]) - FaceSlim.Flatten(m[10]));
             // Evening: the oval without eyes, brows and lips.
             var mask = Paint(rect, feather, c =>
             {
                 Fill(c, oval, Solid);
                 foreach (var poly in new[] { FaceOverlay.RightEye, FaceOverlay.LeftEye, FaceOverlay.LipsOuter })
-                    Fill(c, poly.Select(i => FaceSlim.ii(m[i])).ToArray(), Erase);
+                    Fill(c, poly.Select(i => FaceSlim.Flatten(m[i])).ToArray(), Erase);
                 foreach (var brow in new[] { FaceOverlay.RightBrow, FaceOverlay.LeftBrow })
-                    Line(c, brow.Select(i => FaceSlim.ii(m[i])).ToArray(), 0.18f * eye, Erase);
+                    Line(c, brow.Select(i => FaceSlim.Flatten(m[i])).ToArray(), 0.18f * eye, Erase);
             });
             // Under-eye: a flat ellipse below each eye, the eye itself left out.
             var underEye = Paint(rect, feather, c =>
             {
                 foreach (var poly in new[] { FaceOverlay.RightEye, FaceOverlay.LeftEye })
                 {
-                    var pts = poly.Select(i => FaceSlim.ii(m[i])).ToArray();
+                    var pts = poly.Select(i => FaceSlim.Flatten(m[i])).ToArray();
                     float width = pts.Max(p => p.X) - pts.Min(p => p.X);
                     var centre = Centre(pts) + down * (0.28f * eye);
                     c.DrawOval(centre.X, centre.Y, 0.55f * width, 0.16f * eye, Solid);
@@ -89,8 +89,8 @@ public static class SkinRetouch
             // Sheen: the nose bridge and the chin above its tip.
             var sheen = Paint(rect, 1.5f * feather, c =>
             {
-                Line(c, FaceOverlay.NoseBridge.Select(i => FaceSlim.ii(m[i])).ToArray(), 0.14f * eye, Solid);
-                var chin = Vector2.Lerp(FaceSlim.ii(m[152]), FaceSlim.ii(m[17]), 0.4f);
+                Line(c, FaceOverlay.NoseBridge.Select(i => FaceSlim.Flatten(m[i])).ToArray(), 0.14f * eye, Solid);
+                var chin = Vector2.Lerp(FaceSlim.Flatten(m[152]), FaceSlim.Flatten(m[17]), 0.4f);
                 c.DrawCircle(chin.X, chin.Y, 0.2f * eye, Solid);
             });
             // Cheeks: a disc on each cheekbone.
