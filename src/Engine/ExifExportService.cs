@@ -98,8 +98,8 @@ public static class ExifExportService
         // writes an empty file.
         mem.Seek(0);
 
-        await using var fileSw = File.Create(outputPath);
-        await mem.AsStreamForRead().CopyToAsync(fileSw);
+        await using var outputStream = File.Create(outputPath);
+        await mem.AsStreamForRead().CopyToAsync(outputStream);
         return cameraCopied;
     }
 
@@ -134,7 +134,7 @@ public static class ExifExportService
             var imgDesc = ToAsciiSafe(imgDescText);
             var userComment = BuildUserComment(preset, presetSeo, adj, options.AnalogMode);
 
-            var eightResult = new BitmapPropertySet
+            var properties = new BitmapPropertySet
             {
                 ["/app1/ifd/{ushort=271}"] = new BitmapTypedValue(AppName, Windows.Foundation.PropertyType.String),
                 ["/app1/ifd/{ushort=272}"] = new BitmapTypedValue(ToAsciiSafe("RaldaVik " + preset.DisplayName), Windows.Foundation.PropertyType.String),
@@ -156,9 +156,9 @@ public static class ExifExportService
                 && File.Exists(sourcePath);
             // Raw source tags are merged into the set before it is written, so the source make,
             // model and capture date replace the app name, preset model and export time set above.
-            bool copied = canCopy && await CopyCameraTagsAsync(sourcePath!, eightResult);
+            bool copied = canCopy && await CopyCameraTagsAsync(sourcePath!, properties);
 
-            await encoder.BitmapProperties.SetPropertiesAsync(eightResult);
+            await encoder.BitmapProperties.SetPropertiesAsync(properties);
             // The System.Photo fallback runs only when no raw tag could be read, and after the
             // main set, so its values win over the app's defaults.
             if (canCopy && !copied)

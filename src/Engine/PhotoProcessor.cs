@@ -1042,8 +1042,8 @@ public static class PhotoProcessor
                     // ratio.
                     int logoH = Math.Max(1, (int)(h * 0.07f));
                     int logoW = Math.Max(1, (int)((float)logoBmp.Width / logoBmp.Height * logoH));
-                    float x2 = margin, y2 = leftY - logoH;
-                    SKRect destRect = new(x2, y2, x2 + logoW, y2 + logoH);
+                    float logoX = margin, logoY = leftY - logoH;
+                    SKRect destRect = new(logoX, logoY, logoX + logoW, logoY + logoH);
                     using var logoImg = SKImage.FromBitmap(logoBmp);
                     using var logoPaint = new SKPaint { IsAntialias = true };
                     canvas.DrawImage(logoImg, destRect, Downscale, logoPaint);

@@ -330,7 +330,7 @@ public static class DarkroomDialogs
         // off, but its IsOn is still saved.
         var timeToggle = new ToggleSwitch { Header = "Include Time (HH:MM)", IsOn = current.TimeStampEnabled, IsEnabled = current.DateStampEnabled };
         var filmToggle = new ToggleSwitch { Header = "Film Preset Name Stamp", IsOn = current.FilmStampEnabled };
-        var labToggle = new ToggleSwitch { Header = "RaldaVik Watermark", IsOn = current.RaldaVikStampEnabled };
+        var watermarkToggle = new ToggleSwitch { Header = "RaldaVik Watermark", IsOn = current.RaldaVikStampEnabled };
 
         var rightGrid = new Grid { ColumnSpacing = 16, RowSpacing = 6 };
         rightGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -340,11 +340,11 @@ public static class DarkroomDialogs
         Grid.SetRow(dateToggle, 0); Grid.SetColumn(dateToggle, 0);
         Grid.SetRow(timeToggle, 0); Grid.SetColumn(timeToggle, 1);
         Grid.SetRow(filmToggle, 1); Grid.SetColumn(filmToggle, 0);
-        Grid.SetRow(labToggle, 1); Grid.SetColumn(labToggle, 1);
+        Grid.SetRow(watermarkToggle, 1); Grid.SetColumn(watermarkToggle, 1);
         rightGrid.Children.Add(dateToggle);
         rightGrid.Children.Add(timeToggle);
         rightGrid.Children.Add(filmToggle);
-        rightGrid.Children.Add(labToggle);
+        rightGrid.Children.Add(watermarkToggle);
         root.Children.Add(rightGrid);
 
         dateToggle.Toggled += (s, e) => timeToggle.IsEnabled = dateToggle.IsOn;
@@ -418,8 +418,7 @@ public static class DarkroomDialogs
                 Padding = new Thickness(0)
             };
             ToolTipService.SetToolTip(btn, opt.Name);
-            uint captured = opt.Argb;
-            btn.Click += (s, e) => { selectedStampColor = captured; UpdateSwatchSelection(); };
+            btn.Click += (s, e) => { selectedStampColor = opt.Argb; UpdateSwatchSelection(); };
             swatchButtons.Add((btn, opt.Argb));
             swatchPanel.Children.Add(btn);
         }
@@ -521,7 +520,7 @@ public static class DarkroomDialogs
             current.DateStampEnabled = dateToggle.IsOn;
             current.TimeStampEnabled = timeToggle.IsOn;
             current.FilmStampEnabled = filmToggle.IsOn;
-            current.RaldaVikStampEnabled = labToggle.IsOn;
+            current.RaldaVikStampEnabled = watermarkToggle.IsOn;
             current.CustomTextEnabled = customTextToggle.IsOn;
             current.CustomText = customTextBox.Text.Trim();
             current.LogoEnabled = logoToggle.IsOn;
@@ -776,8 +775,7 @@ public static class DarkroomDialogs
                 CornerRadius = new CornerRadius(8),
                 BorderThickness = new Thickness(1)
             };
-            var capturedGuide = guide;
-            btn.Click += (s, e) => Select(capturedGuide);
+            btn.Click += (s, e) => Select(guide);
             tabButtons.Add((btn, guide));
             tabsPanel.Children.Add(btn);
         }

@@ -374,12 +374,12 @@ public static class RollsDialog
             var to = taken.Max();
             // One day gives one date. A range within one year shows the year only at its end. A
             // range across years shows both years.
-            string taken_ = from == to
+            string takenRange = from == to
                 ? from.ToString("d MMM yyyy", culture)
                 : from.Year == to.Year
                     ? from.ToString("d MMM", culture) + " – " + to.ToString("d MMM yyyy", culture)
                     : from.ToString("d MMM yyyy", culture) + " – " + to.ToString("d MMM yyyy", culture);
-            parts.Add("taken " + taken_);
+            parts.Add("taken " + takenRange);
         }
 
         parts.Add(friendlyFolder(roll.Folder));
