@@ -1,7 +1,7 @@
 namespace RaldaVik.Engine;
 
 /// <summary>
-/// User-selected export settings passed to ExportService.
+/// User-selected export settings passed to ExifExportService.
 /// </summary>
 /// <param name="Format">
 /// "JPEG"    — JPEG, quality controlled by JpegQuality
